@@ -1,0 +1,6 @@
+namespace Sustainsys.Saml2.Configuration;
+
+public enum SigningBehavior
+{
+    Always
+}

@@ -1,0 +1,5 @@
+namespace Sustainsys.Saml2.Metadata;
+
+public class Organization
+{
+}

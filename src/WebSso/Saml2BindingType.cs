@@ -1,0 +1,7 @@
+namespace Sustainsys.Saml2.WebSso;
+
+public enum Saml2BindingType
+{
+    HttpRedirect,
+    HttpPost
+}
