@@ -2,7 +2,6 @@
 // and a message file as well, posts the message with the service provider's certificates.
 using System;
 using System.IO;
-using System.Linq;
 using Sustainsys.Saml2;
 using Sustainsys.Saml2.Configuration;
 using Sustainsys.Saml2.Internal;
