@@ -45,9 +45,10 @@ namespace Sustainsys.Saml2
                 pOptions.SPOptions.EntityId = spOptions.EntityId;
             }
             // This sets static options shared by every Saml2Controller, so the latest call
-            // replaces them for all requests in the process.
+            // replaces them for all requests in the process. The rest of this call changes its own
+            // spOptions, not the static ones, which another call may have replaced meanwhile.
             Saml2Controller.Options = CreateOptions(spOptions) as IOptions;
-            Saml2Controller.Options.SPOptions.DiscoveryServiceUrl = null;
+            spOptions.DiscoveryServiceUrl = null;
 
             Saml2BindingType samlBinding;
 
@@ -68,7 +69,7 @@ namespace Sustainsys.Saml2
                                          authParmsLookup["KeyCrypt "].FirstOrDefault().Trim());
             X509Certificate2 x509_1 = new X509Certificate2(
                 authParmsLookup["KeyStPathCredential"].FirstOrDefault(), Password);
-            Saml2Controller.Options.SPOptions.ServiceCertificates.Add(x509_1);
+            spOptions.ServiceCertificates.Add(x509_1);
             if (pOptions != null)
             {
                 pOptions.SPOptions.ServiceCertificates.Add(x509_1);

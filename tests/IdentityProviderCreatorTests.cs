@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using Sustainsys.Saml2;
 using Sustainsys.Saml2.Configuration;
 using Sustainsys.Saml2.Mvc;
@@ -72,6 +73,17 @@ public class IdentityProviderCreatorTests
         Assert.Equal("https://sp.test/saml", Saml2Controller.Options.SPOptions.EntityId.Id);
         Assert.Single(Saml2Controller.Options.SPOptions.ServiceCertificates);
         Assert.Null(Saml2Controller.Options.SPOptions.NameIdPolicy);
+    }
+
+    [Fact]
+    public void Create_OnSeveralThreadsAtOnce_GivesEachIdentityProviderItsOwnCertificate()
+    {
+        var states = Enumerable.Range(0, 8).Select(_ => WriteState()).ToArray();
+
+        var idps = states.AsParallel().WithDegreeOfParallelism(8)
+            .Select(state => new IdentityProviderCreator().Create(state)).ToArray();
+
+        Assert.All(idps, idp => Assert.Single(idp.SPOptions.ServiceCertificates));
     }
 
     [Theory]

@@ -93,7 +93,7 @@ public class ClientCertificateHttpClient : IDisposable
                     response = client.SendAsync(request).Result;
 
                     //Checking if the response status code is a redirect status code i.e 301, 302, 303, 307 or 308
-                    if (IsRedirectStatusCode(response.StatusCode))
+                    if (IsRedirectStatusCode(response.StatusCode) && response.Headers.Location != null)
                     {
                         redirectCount++;
                         var redirectUri = response.Headers.Location;
@@ -106,7 +106,9 @@ public class ClientCertificateHttpClient : IDisposable
                         // Logging the redirect details
                         LogRedirectDetails(request, response, redirectUri, message);
 
-                        response.Dispose();
+                        // The last redirect allowed is returned to the caller, so it stays open.
+                        if (redirectCount < handler.MaxAutomaticRedirections)
+                            response.Dispose();
 
                         // Preparing for the next request
                         request = CreateNewRequest(request, message, redirectUri);
@@ -208,8 +210,8 @@ public class ClientCertificateHttpClient : IDisposable
     }
 
     /// <summary>
-    /// Any 3xx counts as a redirect, including ones without a Location header; in that case
-    /// redirectUri would be null.
+    /// Any 3xx counts as a redirect; SendRequest follows only one with a Location header, and
+    /// handles one without as a failure.
     /// </summary>
     private static bool IsRedirectStatusCode(HttpStatusCode statusCode) =>
         (int)statusCode >= 300 && (int)statusCode <= 399;

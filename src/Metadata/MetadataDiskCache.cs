@@ -109,7 +109,12 @@ internal static class MetadataDiskCache
             var validForFilePart = validUntilUtc.ToString("yyyyMMddHHmm", CultureInfo.InvariantCulture);
             targetPath = Path.Combine(cacheDirectory, $"{hash}.{validForFilePart}");
 
-            File.WriteAllBytes(targetPath, xmlBytes);
+            // Written under a temporary name and then moved into place, so a stamped file is
+            // never seen half written.
+            var tempPath = $"{targetPath}.{Guid.NewGuid():N}";
+            File.WriteAllBytes(tempPath, xmlBytes);
+            File.Delete(targetPath);
+            File.Move(tempPath, targetPath);
 
             logInfo?.Invoke($"[MD-CACHE] Downloaded and cached metadata to '{targetPath}' validUntilUtc={validUntilUtc:O}");
             SetValidUntilOverride(validUntilUtc);
