@@ -23,20 +23,19 @@ namespace Sustainsys.Saml2
         {
             Saml2Controller saml2 = new Saml2Controller();
             getauthenticationparmsfromstate authData = new getauthenticationparmsfromstate();
-            String pBinary;
+            String authParms;
 
-            authData.execute(state, out pBinary);
+            authData.execute(state, out authParms);
             // Each line is "name=value", split only at the first '=' so values may contain '='; a
             // line with no '=' throws IndexOutOfRangeException. Repeated names are kept, and
             // FirstOrDefault takes the first.
-            var authParmsLookup = Regex.Split(pBinary, "\r\n").ToLookup(m => m.Split(new char[] { '=' }, 2)[0],
+            var authParmsLookup = Regex.Split(authParms, "\r\n").ToLookup(m => m.Split(new char[] { '=' }, 2)[0],
                                                                         m => m.Split(new char[] { '=' }, 2)[1]);
             
-            string SPEntityId = authParmsLookup["LocalSiteURL"].FirstOrDefault();
+            string localSiteUrl = authParmsLookup["LocalSiteURL"].FirstOrDefault();
 
-            // The entity id comes from ServiceProviderEntityId, while the variable named
-            // SPEntityId holds LocalSiteURL and is passed as the return URL.
-            SPOptions spOptions = CreateSPOptions(authParmsLookup["ServiceProviderEntityId"].FirstOrDefault(), SPEntityId);
+            // The entity id comes from ServiceProviderEntityId, and LocalSiteURL is the return URL.
+            SPOptions spOptions = CreateSPOptions(authParmsLookup["ServiceProviderEntityId"].FirstOrDefault(), localSiteUrl);
 
             // A caller-supplied options object gets the same entity id, certificate, return URL
             // and name id policy, so it agrees with the static options built here.
@@ -67,12 +66,12 @@ namespace Sustainsys.Saml2
             // throws NullReferenceException.
             string Password = Crypto.Decrypt64(authParmsLookup["KeyStPwdCredential"].FirstOrDefault().Trim(),
                                          authParmsLookup["KeyCrypt "].FirstOrDefault().Trim());
-            X509Certificate2 x509_1 = new X509Certificate2(
+            X509Certificate2 serviceCertificate = new X509Certificate2(
                 authParmsLookup["KeyStPathCredential"].FirstOrDefault(), Password);
-            spOptions.ServiceCertificates.Add(x509_1);
+            spOptions.ServiceCertificates.Add(serviceCertificate);
             if (pOptions != null)
             {
-                pOptions.SPOptions.ServiceCertificates.Add(x509_1);
+                pOptions.SPOptions.ServiceCertificates.Add(serviceCertificate);
                 pOptions.SPOptions.ReturnUrl = new Uri(authParmsLookup["LocalSiteURL"].FirstOrDefault());
                 Saml2NameIdPolicy _nameIdPolicy = new Saml2NameIdPolicy(true, LoadNameIDFormat(authParmsLookup));
                 pOptions.SPOptions.NameIdPolicy = _nameIdPolicy;
@@ -99,8 +98,8 @@ namespace Sustainsys.Saml2
 
             // This certificate holds only the public key of the identity provider, and response
             // signatures are checked against it.
-            X509Certificate2 x509_2 = new X509Certificate2(authParmsLookup["KeyStoreFilePathTrustCred"].FirstOrDefault());
-            identity.SigningKeys.AddConfiguredKey(x509_2);
+            X509Certificate2 signingCertificate = new X509Certificate2(authParmsLookup["KeyStoreFilePathTrustCred"].FirstOrDefault());
+            identity.SigningKeys.AddConfiguredKey(signingCertificate);
 
             return identity;
         }
@@ -111,44 +110,44 @@ namespace Sustainsys.Saml2
         private NameIdFormat LoadNameIDFormat(ILookup<string, string> authParmsLookup)
         {
             string Format = authParmsLookup["NameIDPolicyFormat"].FirstOrDefault();
-            NameIdFormat NameIdPolicy = NameIdFormat.Unspecified;
+            NameIdFormat nameIdFormat = NameIdFormat.Unspecified;
             // An unknown value falls back to Unspecified. A missing NameIDPolicyFormat makes
             // Format null, and Trim throws.
             switch (Format.Trim())
             {
                 case "urn:oasis:names:tc:SAML:1.1:nameid-format:unspecified":
-                    NameIdPolicy = NameIdFormat.Unspecified;
+                    nameIdFormat = NameIdFormat.Unspecified;
                     break;
                 case "urn:oasis:names:tc:SAML:1.1:nameid-format:emailAddress":
-                    NameIdPolicy = NameIdFormat.EmailAddress;
+                    nameIdFormat = NameIdFormat.EmailAddress;
                     break;
                 case "urn:oasis:names:tc:SAML:2.0:nameid-format:transient":
-                    NameIdPolicy = NameIdFormat.Transient;
+                    nameIdFormat = NameIdFormat.Transient;
                     break;
                 case "urn:oasis:names:tc:SAML:2.0:nameid-format:persistent":
-                    NameIdPolicy = NameIdFormat.Persistent;
+                    nameIdFormat = NameIdFormat.Persistent;
                     break;
                 case "urn:oasis:names:tc:SAML:2.0:nameid-format:entity":
-                    NameIdPolicy = NameIdFormat.EntityIdentifier;
+                    nameIdFormat = NameIdFormat.EntityIdentifier;
                     break;
                 case "urn:oasis:names:tc:SAML:2.0:nameid-format:kerberos":
-                    NameIdPolicy = NameIdFormat.KerberosPrincipalName;
+                    nameIdFormat = NameIdFormat.KerberosPrincipalName;
                     break;
                 case "urn:oasis:names:tc:SAML:1.1:nameid-format:WindowsDomainQualifiedName":
-                    NameIdPolicy = NameIdFormat.WindowsDomainQualifiedName;
+                    nameIdFormat = NameIdFormat.WindowsDomainQualifiedName;
                     break;
                 case "urn:oasis:names:tc:SAML:1.1:nameid-format:X509SubjectName":
-                    NameIdPolicy = NameIdFormat.X509SubjectName;
+                    nameIdFormat = NameIdFormat.X509SubjectName;
                     break;
                 // The encrypted format keeps the default Unspecified, because no NameIdFormat
                 // member is mapped to it here.
                 case "urn:oasis:names:tc:SAML:2.0:nameid-format:encrypted":
                     break;
                 default:
-                    NameIdPolicy = NameIdFormat.Unspecified;
+                    nameIdFormat = NameIdFormat.Unspecified;
                     break;
             }
-            return NameIdPolicy;
+            return nameIdFormat;
         }
         /// <summary>
         /// The factory builds the options, and then the identity providers from a fresh
