@@ -6,7 +6,6 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using Sustainsys.Saml2.Mvc;
 using Sustainsys.Saml2.WebSso;
-using Sustainsys.Saml2;
 using GeneXus.Encryption;
 using Sustainsys.Saml2.Saml2P;
 using Sustainsys.Saml2.Configuration;
@@ -21,7 +20,6 @@ namespace Sustainsys.Saml2
         }
         public IdentityProvider Create(string state, IOptions pOptions)
         {
-            Saml2Controller saml2 = new Saml2Controller();
             getauthenticationparmsfromstate authData = new getauthenticationparmsfromstate();
             String authParms;
 
@@ -46,7 +44,7 @@ namespace Sustainsys.Saml2
             // This sets static options shared by every Saml2Controller, so the latest call
             // replaces them for all requests in the process. The rest of this call changes its own
             // spOptions, not the static ones, which another call may have replaced meanwhile.
-            Saml2Controller.Options = CreateOptions(spOptions) as IOptions;
+            Saml2Controller.Options = CreateOptions(spOptions);
             spOptions.DiscoveryServiceUrl = null;
 
             Saml2BindingType samlBinding;
@@ -73,8 +71,7 @@ namespace Sustainsys.Saml2
             {
                 pOptions.SPOptions.ServiceCertificates.Add(serviceCertificate);
                 pOptions.SPOptions.ReturnUrl = new Uri(authParmsLookup["LocalSiteURL"].FirstOrDefault());
-                Saml2NameIdPolicy _nameIdPolicy = new Saml2NameIdPolicy(true, LoadNameIDFormat(authParmsLookup));
-                pOptions.SPOptions.NameIdPolicy = _nameIdPolicy;
+                pOptions.SPOptions.NameIdPolicy = new Saml2NameIdPolicy(true, LoadNameIDFormat(authParmsLookup));
             }
             Uri singleLogoutServiceURL = null;
             // Only the empty string means "no logout endpoint". A missing key gives null, which
@@ -165,8 +162,6 @@ namespace Sustainsys.Saml2
         }
         public static SPOptions CreateSPOptions(string entityId, string returnURL)
         {
-
-            Organization org = new Organization();
 
             // Authentication requests are always signed, which needs a service certificate with a
             // private key in the service certificates.

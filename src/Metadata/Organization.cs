@@ -1,5 +1,0 @@
-namespace Sustainsys.Saml2.Metadata;
-
-public class Organization
-{
-}
