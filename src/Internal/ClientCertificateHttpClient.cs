@@ -92,7 +92,7 @@ public class ClientCertificateHttpClient : IDisposable
                     // separately.
                     response = client.SendAsync(request).Result;
 
-                    //Checking if the response status code is a redirect status code i.e 301, 302, 303, 307 or 308
+                    //Checking if the response is a redirect (any 3xx) with a Location header to follow
                     if (IsRedirectStatusCode(response.StatusCode) && response.Headers.Location != null)
                     {
                         redirectCount++;
@@ -124,9 +124,8 @@ public class ClientCertificateHttpClient : IDisposable
                 } while (IsRedirectStatusCode(response.StatusCode) &&
                     redirectCount < handler.MaxAutomaticRedirections);
 
-                // The loop stops after MaxAutomaticRedirections hops, and the final redirect
-                // response is returned. This also logs when the last allowed hop happened to
-                // succeed.
+                // The loop stops after MaxAutomaticRedirections hops without requesting the last
+                // Location, and the final redirect response is returned.
                 if (redirectCount >= handler.MaxAutomaticRedirections)
                     Logger?.WriteError($"Too many redirects ({redirectCount}) for request to {originalUri}", null);
             }
